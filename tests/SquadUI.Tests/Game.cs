@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using GameHost;
+using Player;
 using UnityEngine;
 using Xunit;
 
@@ -38,13 +39,7 @@ internal sealed class Game : IDisposable
     internal string CfgPath => Path.Combine(Dir, "config", "obrevik.squadui.cfg");
     internal string Cfg => File.ReadAllText(CfgPath);
 
-    /// <summary>Leaves any earlier level for a few frames, then enters the scene's level.</summary>
-    internal void Enter(string sceneJson)
-    {
-        Level.Clear();
-        Frames(6);
-        Level.Build(Scene.Parse(sceneJson));
-    }
+    internal void Enter(string sceneJson) => Level.Build(Scene.Parse(sceneJson));
 
     internal void Frames(int n, params KeyCode[] held)
     {
@@ -52,6 +47,13 @@ internal sealed class Game : IDisposable
     }
 
     internal static MemberView Member(int slot) => SquadReader.Members.Single(m => m.SlotIndex == slot);
+
+    /// <summary>The item the player of that slot carries in an inventory slot.</summary>
+    internal static T Item<T>(int slot, InventorySlot inventorySlot) where T : Item
+    {
+        PlayerAgent agent = PlayerManager.PlayerAgentsInLevel.Single(a => a.PlayerSlotIndex == slot);
+        return (T)PlayerBackpackManager.GetItem(agent.Owner, inventorySlot).Instance;
+    }
 
     internal static List<Drawn> Labels => Engine.Drawn.Where(d => d.Text != null).ToList();
 
