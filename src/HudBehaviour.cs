@@ -83,13 +83,13 @@ namespace SquadUI
 
                 if (!s.MoveWithArrows.Value) return;
                 bool modifier = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-                if (!modifier) return;
+                if (!modifier && !s_offsetDirty) return;
                 float dx = 0f, dy = 0f;
                 if (Input.GetKey(KeyCode.LeftArrow))  dx -= 1f;
                 if (Input.GetKey(KeyCode.RightArrow)) dx += 1f;
                 if (Input.GetKey(KeyCode.UpArrow))    dy -= 1f;
                 if (Input.GetKey(KeyCode.DownArrow))  dy += 1f;
-                if (dx != 0f || dy != 0f)
+                if (modifier && (dx != 0f || dy != 0f))
                 {
                     float step = Mathf.Max(20f, s.MoveSpeed.Value) * Time.unscaledDeltaTime;
                     s.OffsetX.Value = Mathf.Clamp(s.OffsetX.Value + dx * step, -400f, 4000f);
