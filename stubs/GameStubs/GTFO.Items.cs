@@ -54,7 +54,7 @@ namespace Gear
 {
     public enum eMeleeWeaponState
     {
-        None, Idle, Push, LightAttack, HeavyAttack,
+        None, Idle,
         ChargeCharge1, ChargeCharge2, ChargeCharge3, ChargeStartSpECharging, ChargeSpECharging, ChargeSpECharged
     }
 

@@ -92,7 +92,7 @@ namespace UnityEngine
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
-    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, KeyUp, Repaint, Layout }
+    public enum EventType { Repaint, Layout }
 
     public sealed class Event
     {
