@@ -257,16 +257,14 @@ namespace SquadUI
             LastError = null;
             try
             {
-                if (Player.PlayerManager.Current == null) return;
                 Il2CppSystem.Collections.Generic.List<Player.PlayerAgent> list =
-                    Player.PlayerManager.PlayerAgentsInLevel;
-                if (list == null) return;
+                    Player.PlayerManager.Current != null ? Player.PlayerManager.PlayerAgentsInLevel : null;
 
-                InLevel = true;
+                InLevel = list != null;
                 int localIdx = -1;
                 try { localIdx = Player.PlayerManager.GetLocalPlayerSlotIndex(); } catch { }
 
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; InLevel && i < list.Count; i++)
                 {
                     MemberView mv = null;
                     try

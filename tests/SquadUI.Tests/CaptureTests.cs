@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using GameHost;
 using Gear;
 using Player;
 using UnityEngine;
@@ -94,7 +95,6 @@ public class CaptureTests
     }
 
     // Job 5: class ammo of a tool, a sentry in hand, a placed sentry found by the scan and its cost remembered.
-    // The placed sentry is on slot 3, which no other test uses: the plugin keeps each slot's backpack for the process.
     [Fact]
     public void ClassTool()
     {
@@ -119,6 +119,36 @@ public class CaptureTests
         Assert.Contains("hel炮台  60%", texts);
         Assert.Contains("Job5 Meduza Sentry=0.5", File.ReadAllLines(Path.Combine(game.Dir, "config", "obrevik.squadui.sentries.txt")));
         Assert.Equal(1, game.Lines("[sentry] 记下型号成本：Job5 Meduza Sentry = 0.5"));
+    }
+
+    // Jobs 3 and 5 over two levels: frames outside a level drop the last level's armor and backpacks,
+    // so the next level's placed sentry is found on the slot that held another tool.
+    [Fact]
+    public void NextLevel()
+    {
+        using var game = new Game("ProbeLog = true");
+        game.Enter("""
+        { "players": [
+          { "name": "Ann", "slot": 0, "local": true, "armor": 0.8 },
+          { "name": "Bo", "slot": 1, "tool": { "kind": "mine", "name": "Krieger O4 Mine Deployer", "ammo": 3, "maxCap": 5 } } ] }
+        """);
+        game.Frames(30);
+        Assert.True(Game.Member(0).HasArmor);
+
+        Level.Clear();
+        game.Frames(90);
+        Assert.True(game.Lines("[probe] inLevel=False members=0") > 0);
+
+        game.Enter("""
+        { "players": [
+          { "name": "Ann", "slot": 0, "local": true },
+          { "name": "Bo", "slot": 1, "tool": { "kind": "placed", "name": "Level2 Meduza Sentry", "cost": 0.5, "ammo": 20, "maxCap": 100,
+                                               "sentryAmmo": 60, "sentryMaxCap": 100 } } ] }
+        """);
+        game.Frames(600);
+        Assert.Equal("炮台 120/200", Game.Member(1).Tool.Text());
+        Assert.False(Game.Member(0).HasArmor);
+        Assert.Contains("护甲 0%", Game.Labels.Select(d => d.Text));
     }
 
     // Job 6: the local scanner preparing, cooling down and ready as time goes; a remote one only with RemoteScannerPhase.

@@ -63,8 +63,11 @@ internal sealed class Game : IDisposable
 
     public void Dispose()
     {
-        Console.SetOut(_console);
+        // Leave the level as the game does: a capture with no level drops the plugin's per-level state.
+        // Half a second holds a capture at the slowest UpdateHz.
         Level.Clear();
+        Frames(30);
+        Console.SetOut(_console);
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
