@@ -21,6 +21,9 @@ namespace SquadUI {
 
 		public static void Clear(int slot) {
 			try {
+				if (slot < 0) {
+					slot = Player.PlayerManager.GetLocalPlayerSlotIndex();
+				}
 				s_rel.Remove(slot);
 			} catch {
 			}

@@ -47,7 +47,7 @@ namespace SquadUI
         // Item ID -> name.
         private static readonly Dictionary<uint, string> s_itemNameCache = new Dictionary<uint, string>();
 
-        // Placed sentries found by the scan, by owner slot and by model name.
+        // Placed sentries found by the scan, by owner slot, and by model name while the owner is not known.
         private static readonly Dictionary<int, PlacedSentry> s_scanPlaced = new Dictionary<int, PlacedSentry>();
         private static readonly Dictionary<string, PlacedSentry> s_scanByModel = new Dictionary<string, PlacedSentry>();
 
@@ -188,7 +188,7 @@ namespace SquadUI
                     string pn = si.PublicName;
                     if (!string.IsNullOrEmpty(pn) && pn.IndexOf(' ') > 0)
                     {
-                        s_scanByModel[pn] = p;
+                        if (slot < 0) s_scanByModel[pn] = p;
                         float before;
                         bool added = !s_sentryCostByName.TryGetValue(pn, out before)
                                      || Mathf.Abs(before - cbScan) > 0.0001f;
@@ -528,7 +528,7 @@ namespace SquadUI
                         if (tNow - checkedAt > 0.2f)
                         {
                             s_deployedCheckedAt[v.OwnerSlot] = tNow;
-                            try { if (sbp.IsDeployed(Player.InventorySlot.GearClass)) s_deployedSlots[v.OwnerSlot] = heldName ?? ""; }
+                            try { if (sbp.IsDeployed(Player.InventorySlot.GearClass)) s_deployedSlots[v.OwnerSlot] = heldName ?? ""; else s_deployedSlots.Remove(v.OwnerSlot); }
                             catch { }
                         }
                     }

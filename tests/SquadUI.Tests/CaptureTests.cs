@@ -2,9 +2,11 @@ using System.IO;
 using System.Linq;
 using GameHost;
 using Gear;
+using Il2CppInterop.Runtime;
 using Player;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace SquadUI.Tests;
 
@@ -63,6 +65,12 @@ public class CaptureTests
         Assert.True(Game.Member(0).HasArmor);
         Assert.Equal(new[] { "护甲 25%", "护甲 0%" }, Game.Labels.Select(d => d.Text).Where(t => t.StartsWith("护甲")));
 
+        // -1 clears the local player's armor, as it sets it.
+        SquadUIArmor.Set(-1, 0.6f);
+        SquadUIArmor.Clear(-1);
+        game.Frames(5);
+        Assert.False(Game.Member(1).HasArmor);
+
         SquadUIArmor.ClearAll();
         game.Frames(5);
         Assert.DoesNotContain(SquadReader.Members, m => m.HasArmor);
@@ -103,6 +111,7 @@ public class CaptureTests
         { "players": [
           { "name": "Ann", "slot": 0, "local": true, "tool": { "kind": "mine", "name": "Krieger O4 Mine Deployer", "ammo": 3, "maxCap": 5 } },
           { "name": "Bo", "slot": 1, "tool": { "kind": "sentry", "name": "Job5 SGB3 Sentry", "clip": 25, "ammo": 50, "maxCap": 100 } },
+          { "name": "Di", "slot": 2, "tool": { "kind": "sentry", "name": "Job5 Meduza Sentry", "cost": 0.5, "clip": 25, "ammo": 50, "maxCap": 100 } },
           { "name": "Cy", "slot": 3, "tool": { "kind": "placed", "name": "Job5 Meduza Sentry", "cost": 0.5, "ammo": 20, "maxCap": 100,
                                                "sentryAmmo": 60, "sentryMaxCap": 100 } } ] }
         """);
@@ -111,6 +120,7 @@ public class CaptureTests
         Assert.Equal("3/5", Game.Member(0).Tool.Text());
         Assert.Equal("炮台 25", Game.Member(1).Tool.Text());
         Assert.Equal("炮台 120/200", Game.Member(3).Tool.Text());
+        Assert.Equal("炮台 100/200", Game.Member(2).Tool.Text());   // the same model in hand shows its own pack, not Cy's sentry
         string[] texts = Game.Labels.Select(d => d.Text).ToArray();
         Assert.Contains("布雷  60%", texts);
         Assert.Contains("25", texts);
@@ -119,6 +129,18 @@ public class CaptureTests
         Assert.Contains("hel炮台  60%", texts);
         Assert.Contains("Job5 Meduza Sentry=0.5", File.ReadAllLines(Path.Combine(game.Dir, "config", "obrevik.squadui.sentries.txt")));
         Assert.Equal(1, game.Lines("[sentry] 记下型号成本：Job5 Meduza Sentry = 0.5"));
+
+        // Cy picks the sentry up and places it again a minute later: it is found at once.
+        var sentry = (SentryGunInstance)Object.FindObjectsOfType(Il2CppType.From(typeof(SentryGunInstance))).Single();
+        PlayerBackpack cyBackpack = PlayerBackpackManager.GetBackpack(sentry.Owner.Owner);
+        sentry.gameObject.SetActive(false);
+        cyBackpack.Deployed.Remove(InventorySlot.GearClass);
+        game.Frames(3600);
+        Assert.Equal("炮台 40/200", Game.Member(3).Tool.Text());
+        sentry.gameObject.SetActive(true);
+        cyBackpack.Deployed.Add(InventorySlot.GearClass);
+        game.Frames(60);
+        Assert.Equal("炮台 120/200", Game.Member(3).Tool.Text());
     }
 
     // Jobs 3 and 5 over two levels: frames outside a level drop the last level's armor and backpacks,
