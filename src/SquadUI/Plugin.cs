@@ -9,7 +9,7 @@ namespace SquadUI;
 /// <summary>
 /// 队友状态栏插件。
 /// </summary>
-[BepInPlugin("obrevik.squadui", "Squad UI", "1.0.0")]
+[BepInPlugin(Guid, Name, Version)]
 public class Plugin : BasePlugin
 {
     public const string Guid = "obrevik.squadui";
