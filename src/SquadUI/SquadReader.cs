@@ -315,7 +315,7 @@ namespace SquadUI
         private static void ReadMember(Player.PlayerAgent a, MemberView mv, int localSlot)
         {
             mv.SlotIndex = a.PlayerSlotIndex;
-            mv.Alive = ((Agents.Agent)a).Alive;
+            mv.Alive = a.Alive;
 
             try
             {
@@ -335,7 +335,7 @@ namespace SquadUI
             {
                 mv.IsLocal = localSlot >= 0
                     ? mv.SlotIndex == localSlot
-                    : ((Agents.Agent)a).IsLocallyOwned;
+                    : a.IsLocallyOwned;
             }
             catch { mv.IsLocal = false; }
 
@@ -579,7 +579,7 @@ namespace SquadUI
                 if (sxfp != null)
                 {
                     int cur = -1;
-                    try { cur = ((ItemEquippable)sxfp).GetCurrentClip(); } catch { }
+                    try { cur = sxfp.GetCurrentClip(); } catch { }
                     int max = -1;
                     if (!string.IsNullOrEmpty(heldName))
                     {
