@@ -238,7 +238,7 @@ namespace SquadUI
                 float nf = s_skin.Small.fontSize + 8f;
                 int maxChars = Mathf.Max(1, Mathf.FloorToInt(selfTotalH / nf));   // 一列最多几字
                 int nch = Mathf.Min(nmVert.Length, maxChars);
-                float pitch = (nch <= 1) ? nf : nf;                              // 按上限排布，超出部分截断
+                float pitch = nf;                                                // 按上限排布，超出部分截断
                 float usedH = nch * pitch;
                 float ny = originY + Mathf.Max(0f, (selfTotalH - usedH) * 0.5f);    // 居中
                 for (int ci = 0; ci < nch; ci++)

@@ -465,9 +465,6 @@ namespace SquadUI
             {
                 v.Clip = -1; v.ClipMax = 0;
 
-                ItemEquippable heldIe = null;
-                try { heldIe = bpItem != null && bpItem.Instance != null ? bpItem.Instance.TryCast<ItemEquippable>() : null; }
-                catch { }
                 string heldName = null;
                 try { heldName = bpItem != null && bpItem.Instance != null ? SafeName(bpItem.Instance) : null; }
                 catch { }
@@ -776,9 +773,8 @@ namespace SquadUI
                             sb.Append(" CACHE_NAME=" + F(ownNow));
                         try
                         {
-                            ItemEquippable ie2 = inst.TryCast<ItemEquippable>();
-                            if (ie2 != null && ie2.ArchetypeData != null)
-                                sb.Append(" ARCHKEY_HAND=[" + ArchKey(ie2.ArchetypeData) + "]");
+                            if (ie.ArchetypeData != null)
+                                sb.Append(" ARCHKEY_HAND=[" + ArchKey(ie.ArchetypeData) + "]");
                         }
                         catch { }
                     }
