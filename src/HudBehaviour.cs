@@ -126,7 +126,7 @@ namespace SquadUI
                 Event e = Event.current;
                 if (e != null && e.type != EventType.Repaint) return;
 
-                float _t0 = Time.realtimeSinceStartup;
+                float tStart = Time.realtimeSinceStartup;
                 EnsureSkin(s);
                 GUI.depth = -1000;
 
@@ -137,7 +137,7 @@ namespace SquadUI
                     DrawSquadPanel(s);
                 }
 
-                s_guiMs += (Time.realtimeSinceStartup - _t0) * 1000f;
+                s_guiMs += (Time.realtimeSinceStartup - tStart) * 1000f;
                 s_guiFrames++;
             }
             catch (Exception e) { Warn("gui", e); }
@@ -257,10 +257,10 @@ namespace SquadUI
                         "血量", Pct01(relHp), null);
 
                 // 体力条内字显示心率（BPM）
-                float relStaB = mv.HasStamina ? mv.StaminaRel : 0f;
-                string staNameB = mv.HasStamina ? Mathf.RoundToInt(mv.Bpm).ToString() + " ♥" : "--";
-                SelfRow(x, originY + 3f * selfStep, selfBarW, selfBarH, selfLabW, relStaB, colSta, colBg, colBorder,
-                        "体力", mv.HasStamina ? Pct01(relStaB) : "--", staNameB);
+                float relSta = mv.HasStamina ? mv.StaminaRel : 0f;
+                string bpmText = mv.HasStamina ? Mathf.RoundToInt(mv.Bpm).ToString() + " ♥" : "--";
+                SelfRow(x, originY + 3f * selfStep, selfBarW, selfBarH, selfLabW, relSta, colSta, colBg, colBorder,
+                        "体力", mv.HasStamina ? Pct01(relSta) : "--", bpmText);
 
                 //右侧武器三条
                 WeaponRow(weaponX, originY + 0f * selfStep, selfBarW, selfBarH, selfNameW, mv.Standard, colWeap, colBg, colBorder, false,

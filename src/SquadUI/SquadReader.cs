@@ -570,21 +570,21 @@ namespace SquadUI
                 }
 
                 // Sentry in hand: its clip, capacity from the remembered cost.
-                SentryGunFirstPerson sxfp = null;
-                try { sxfp = bpItem != null && bpItem.Instance != null ? bpItem.Instance.TryCast<SentryGunFirstPerson>() : null; }
+                SentryGunFirstPerson heldSentry = null;
+                try { heldSentry = bpItem != null && bpItem.Instance != null ? bpItem.Instance.TryCast<SentryGunFirstPerson>() : null; }
                 catch { }
-                if (sxfp != null)
+                if (heldSentry != null)
                 {
                     int cur = -1;
-                    try { cur = sxfp.GetCurrentClip(); } catch { }
+                    try { cur = heldSentry.GetCurrentClip(); } catch { }
                     int max = -1;
                     if (!string.IsNullOrEmpty(heldName))
                     {
-                        float ownCost, basePack = -1f;
-                        try { if (isa != null) basePack = isa.AmmoMaxCap; } catch { }
+                        float ownCost, baseMax = -1f;
+                        try { if (isa != null) baseMax = isa.AmmoMaxCap; } catch { }
                         if (s_sentryCostByName.TryGetValue(heldName, out ownCost)
-                            && ownCost > 0.0001f && basePack > 0f)
-                            max = Mathf.FloorToInt(basePack / ownCost);
+                            && ownCost > 0.0001f && baseMax > 0f)
+                            max = Mathf.FloorToInt(baseMax / ownCost);
                     }
                     if (cur >= 0)
                     {
