@@ -9,13 +9,13 @@ namespace SquadUI;
 /// </summary>
 internal sealed class AmmoView
 {
-    internal string Tag = "?";     // ★ STD / SPC / TOL
+    internal string Tag = "?";     // STD / SPC / TOL
     internal string Name;
     internal int Pack, PackMax;    // 备弹 / 备弹上限
     internal int Clip = -1, ClipMax = -1; // 弹匣 / 弹匣上限；only weapons have a 弹匣
     internal bool Present;
     internal bool Tool;            // PickupAndUse（电池 / 求生信标）：没有弹匣一说
-    /// <summary>★ Revealer 相位文字（准备 / 冷却 / 就绪）；非空时条与字都改用相位态。</summary>
+    /// <summary>探测器相位文字（准备 / 冷却 / 就绪）；非空时条与字都改用相位态。</summary>
     internal string PhaseText;
     internal bool PhaseWarn;       // 冷却中 → 字走 AmmoEmpty 色
     /// <summary>就绪态：条改用就绪色。</summary>
@@ -30,12 +30,12 @@ internal sealed class AmmoView
     /// <summary>The bar: the phase cooldown for a phase tool, spare ammo otherwise.</summary>
     internal float Rel => PhaseRel >= 0f ? Mathf.Clamp01(PhaseRel) : PackRel;
 
-    internal float PhaseRel = -1f; // ★ 准备/冷却：≥0 时条填相位比例
+    internal float PhaseRel = -1f; // 准备/冷却：≥0 时条填相位比例
     internal int OwnerSlot = -1;   // 记录持有者槽位
 
     internal string Text()
     {
-        if (PhaseText != null) return PhaseText; // ★ 准备/冷却/就绪
+        if (PhaseText != null) return PhaseText; // 准备/冷却/就绪
         if (!Present) return "--";
         // 工具没有弹匣；ClipMax==0 时也只显示 备弹/上限。
         if (Tool || ClipMax == 0) return Pack.ToString() + "/" + PackMax.ToString();
